@@ -126,6 +126,8 @@ namespace Nova {
         private static int V6Index(IPInterfaceProperties p) {
             try { IPv6InterfaceProperties v = p.GetIPv6Properties(); return v == null ? -1 : v.Index; }
             catch (NetworkInformationException) { return -1; }
+            // Mono has no IPv6 interface properties; the family is then left untouched.
+            catch (NotImplementedException) { return -1; }
         }
 
         private static string ReadStatic(string service, string guid) {
