@@ -492,6 +492,9 @@ namespace Nova
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
+            // A child reads as hidden until its window is shown, so a banner set before then is
+            // laid out now.
+            if (banner.Visible) DoLayout();
             if (PreviewMode) return;
             fadingIn = true;
             Anim.Start(this);
