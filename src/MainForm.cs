@@ -418,9 +418,10 @@ namespace Nova
             if (backdrop == null || backdrop.Width != width || backdrop.Height != height)
             {
                 if (backdrop != null) backdrop.Dispose();
-                // Format24bppRgb: the whole window is opaque, nothing reads an alpha channel
-                // from this bitmap, so 24bpp skips a 25% memory overhead for nothing.
-                backdrop = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+                // Format32bppRgb: the whole window is opaque, so no alpha channel. Not 24bpp: Mono's
+                // libgdiplus/cairo defers drawing a 24bpp image until the Graphics is disposed, after
+                // Mono's double buffer has already copied to the screen, so each paint was lost.
+                backdrop = new Bitmap(width, height, PixelFormat.Format32bppRgb);
             }
             using (var g = Graphics.FromImage(backdrop))
             {
@@ -616,6 +617,8 @@ namespace Nova
             statusPill.Tint = newState == UiState.Error ? Theme.Danger :
                               newState == UiState.Active ? Theme.Success :
                               (newState == UiState.Busy || newState == UiState.Checking ? Theme.AccentLight : Theme.TextMuted);
+            // The pill repaints only when told: neither its Text nor Tint invalidates it.
+            statusPill.Invalidate();
             switch (newState)
             {
                 case UiState.Checking: loop.Mode = LoopMode.Busy; loop.Caption = ""; break;
