@@ -87,9 +87,14 @@ namespace Nova.Tests {
 
         public static bool Exited(int ms) { return exited.Wait(ms); }
 
-        public static T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
+        /// <summary>Runs f on the UI thread; a UI thread that doesn't answer fails the test.</summary>
+        public static T On<T>(Func<T> f) {
+            IAsyncResult call = Form.BeginInvoke(f);
+            Assert.True(call.AsyncWaitHandle.WaitOne(15000), "the UI thread does not answer");
+            return (T)Form.EndInvoke(call);
+        }
 
-        public static void Do(Action a) { Form.Invoke(a); }
+        public static void Do(Action a) { On(() => { a(); return true; }); }
 
         public static void Until(Func<bool> condition, int ms = 40000) {
             Stopwatch clock = Stopwatch.StartNew();

@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Nova.Tests {
+    /// <summary>The start-up checks, in the window as Program starts it, and the probe's rules.</summary>
+    public class CheckTests {
+        private static string ServiceBinPath(string args) {
+            return "binPath= \"\\\"" + Path.Combine(AppPaths.Bin, "goodbyedpi.exe") + "\\\" " + args + "\"";
+        }
+
+        [Fact]
+        public void StartShowsTheServiceState() {
+            App.Reset();
+            App.Start();
+            App.Until(() => App.Text("title") == "Bağlı değil");
+            App.Stop();
+
+            App.Run("sc", "create Nova " + ServiceBinPath("-9"));
+            App.Run("sc", "start Nova");
+            App.Until(() => App.StubLog("goodbyedpi.args") != "");
+            App.Start();
+            App.Until(() => App.Text("title") == "Bağlı" && App.Info(1) == "Açık");
+            App.Stop();
+
+            App.Run("sc", "delete Nova");
+            App.Run("sc", "create GoodbyeDPI " + ServiceBinPath("-5"));
+            App.Run("sc", "start GoodbyeDPI");
+            App.Start();
+            App.Until(() => App.Text("detail").Contains("Nova devralır"));
+            App.Stop();
+        }
+
+        [Fact]
+        public void StartShowsTheIspAndDiscordAccess() {
+            App.Reset("--open=-9 --isp \"Test Kablo\"");
+            App.Start();
+            App.Until(() => App.Info(0) == "Test Kablo" && App.Info(1) == "Engelli");
+            App.Stop();
+
+            App.Reset("--port 1");
+            App.Start();
+            App.Until(() => App.Info(0) == "Bilinmiyor");
+            App.Stop();
+        }
+
+        [Fact]
+        public void BlockingAntivirusShowsTheBanner() {
+            App.Reset();
+            string avp = Path.Combine(App.State, "avp");
+            File.Copy("/bin/sleep", avp, true);
+            using (Process av = Process.Start(avp, "60")) {
+                try {
+                    App.Start();
+                    App.Until(() => App.On(() => App.Field<Banner>(App.Form, "banner").Visible));
+                    Assert.Contains("Kaspersky", App.Text("banner"));
+                }
+                finally { av.Kill(); }
+            }
+            App.Stop();
+        }
+
+        [Fact]
+        public void ProbeTellsFullApiOnlyTimeoutAndUnreachable() {
+            App.Reset("--open=-9 --api -5");
+            Installer.Install();
+            Settings.Current = Settings.Load();
+            Assert.Equal(0, NetCheck.CheckDiscord(3000).Score);
+
+            App.Run("sc", "create Nova " + ServiceBinPath("-5"));
+            App.Run("sc", "start Nova");
+            App.Until(() => App.StubLog("goodbyedpi.args") != "");
+            DiscordCheck check = NetCheck.CheckDiscord(3000);
+            Assert.True(check.Api.Ok && !check.Full);
+
+            App.Run("sc", "stop Nova");
+            App.Run("sc", "config Nova " + ServiceBinPath("-9"));
+            App.Run("sc", "start Nova");
+            App.Until(() => App.StubLog("goodbyedpi.args").Contains("-9"));
+            Assert.True(NetCheck.CheckDiscord(3000).Full);
+
+            // A server that takes the connection and never answers is cut off at the timeout.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/";
+            Settings.Current.ApiUrl = Settings.Current.GatewayUrl = url;
+            Settings.Current.CdnUrl = "http://127.0.0.1:1/";
+            Stopwatch clock = Stopwatch.StartNew();
+            check = NetCheck.CheckDiscord(1000);
+            Assert.True(clock.ElapsedMilliseconds < 2500);
+            Assert.False(check.Api.Ok || check.Gateway.Ok || check.Cdn.Ok);
+            silent.Stop();
+        }
+    }
+}
