@@ -99,7 +99,7 @@ namespace Nova.Tests {
         public static void Until(Func<bool> condition, int ms = 40000) {
             Stopwatch clock = Stopwatch.StartNew();
             while (!condition()) {
-                Assert.True(clock.ElapsedMilliseconds < ms, "timed out");
+                Assert.True(clock.ElapsedMilliseconds < ms, "timed out; the app's log:\n" + (File.Exists(Log.File) ? File.ReadAllText(Log.File) : ""));
                 Thread.Sleep(50);
             }
         }
@@ -107,7 +107,7 @@ namespace Nova.Tests {
         /// <summary>Waits for the dialog with this caption, answers it, and returns its text.</summary>
         public static string Answer(string caption, DialogResult answer) {
             Form dialog = null;
-            Until(() => (dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == caption && f.Visible)) != null);
+            Until(() => (dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f != Form && f.Text == caption && f.Visible)) != null);
             string text = On(() => string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text)));
             Do(delegate { dialog.DialogResult = answer; });
             return text;
