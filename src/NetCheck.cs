@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
@@ -41,14 +42,18 @@ namespace Nova {
                 Gateway = new DiscordProbe { Name = "Gateway" },
                 Cdn = new DiscordProbe { Name = "CDN" }
             };
-            Task[] probes = {
-                Task.Run(delegate { check.Api.Ok = Answers(s.ApiUrl, timeoutMs); }),
-                Task.Run(delegate { check.Gateway.Ok = Answers(s.GatewayUrl, timeoutMs); }),
-                Task.Run(delegate { check.Cdn.Ok = Answers(s.CdnUrl, timeoutMs); })
-            };
+            // Each probe gets a thread of its own: the checks are often started from the thread
+            // pool, and waiting there for pool work can starve it.
+            Thread[] probes = { Probe(check.Api, s.ApiUrl, timeoutMs), Probe(check.Gateway, s.GatewayUrl, timeoutMs), Probe(check.Cdn, s.CdnUrl, timeoutMs) };
             // A probe still running at the deadline keeps Ok false.
-            Task.WaitAll(probes, timeoutMs + 500);
+            foreach (Thread probe in probes) probe.Join(timeoutMs + 500);
             return check;
+        }
+
+        private static Thread Probe(DiscordProbe probe, string url, int timeoutMs) {
+            Thread thread = new Thread(delegate() { probe.Ok = Answers(url, timeoutMs); }) { IsBackground = true };
+            thread.Start();
+            return thread;
         }
 
         private static bool Answers(string url, int timeoutMs) {

@@ -11,6 +11,9 @@ namespace Nova {
         /// </summary>
         [STAThread]
         private static void Main(string[] args) {
+            // The start-up checks block pool threads while their requests need pool threads of
+            // their own to finish; enough threads from the start keeps them from waiting on each other.
+            System.Threading.ThreadPool.SetMinThreads(16, 16);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             string mode = args.Length > 0 ? args[0] : null;
