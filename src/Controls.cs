@@ -79,15 +79,6 @@ namespace Nova {
             base.OnTextChanged(e);
         }
 
-        protected override void OnKeyDown(KeyEventArgs e) {
-            if (Enabled && (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)) {
-                e.Handled = true;
-                e.SuppressKeyPress = true;
-                OnClick(EventArgs.Empty);
-            }
-            base.OnKeyDown(e);
-        }
-
         protected override bool AnimateContent(float dt) {
             float wantHover = Hover && Enabled ? 1f : 0f, wantPress = Down ? 1f : 0f;
             hoverT = Ease.Damp(hoverT, wantHover, 14f, dt);

@@ -49,6 +49,7 @@ namespace Nova.Tests {
             if (Directory.Exists(services))
                 foreach (string s in Directory.GetDirectories(services)) Run("sc", "delete " + Path.GetFileName(s));
             if (Directory.Exists(AppPaths.Root)) Directory.Delete(AppPaths.Root, true);
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Nova.url"));
             foreach (string f in Directory.GetFiles(State, "*.log")) File.Delete(f);
             Server(serverArgs);
             Directory.CreateDirectory(AppPaths.Root);
@@ -78,9 +79,12 @@ namespace Nova.Tests {
             return Form;
         }
 
-        /// <summary>Ends the app as a system shutdown would, skipping the closing fade.</summary>
+        /// <summary>Closes the app's window without its closing fade and waits for Main to return.</summary>
         public static void Stop() {
-            if (!exited.IsSet) On(delegate { Application.Exit(); return true; });
+            if (!exited.IsSet) Do(delegate {
+                typeof(MainForm).GetField("closeConfirmed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, true);
+                Form.Close();
+            });
             Assert.True(exited.Wait(10000), "Nova did not exit");
             Form = null;
         }

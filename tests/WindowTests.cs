@@ -53,7 +53,8 @@ namespace Nova.Tests {
         public void MinimizesAndClosesWithAFade() {
             App.Reset();
             MainForm form = App.Start();
-            App.Until(() => App.Text("title") == "Bağlı değil");
+            // Under Mono each opacity step of the fade-in restores a minimized window.
+            App.Until(() => App.On(() => form.Opacity) >= 1.0);
             App.Click("minimizeBtn");
             App.Until(() => App.On(() => form.WindowState) == FormWindowState.Minimized, 5000);
             App.Do(delegate { form.WindowState = FormWindowState.Normal; });
