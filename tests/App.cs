@@ -100,6 +100,9 @@ namespace Nova.Tests {
 
         public static void Do(Action a) { On(() => { a(); return true; }); }
 
+        /// <summary>Runs a on the UI thread without waiting, for actions that open a modal dialog.</summary>
+        public static void Post(Action a) { Form.BeginInvoke(a); }
+
         public static void Until(Func<bool> condition, int ms = 40000) {
             Stopwatch clock = Stopwatch.StartNew();
             while (!condition()) {

@@ -70,7 +70,7 @@ namespace Nova.Tests {
             App.Until(() => App.Run("sc", "qc Nova").Contains("AUTO_START"), 5000);
             Assert.True(Settings.Load().AutoStart);
 
-            App.Do(delegate { App.Form.BeginInvoke((Action)delegate { App.Click("connectionAction"); }); });
+            App.Post(delegate { App.Click("connectionAction"); });
             Assert.Contains("Bağlantı kesilsin mi?", App.Answer("Nova", DialogResult.Yes));
             App.Until(() => State() == "Idle");
             Assert.Contains("1060", App.Run("sc", "query Nova"));

@@ -25,7 +25,7 @@ namespace Nova.Tests {
         private static string CheckFromMenu(string caption, DialogResult answer) {
             // A check already running, such as the one at start, makes the menu's check a no-op.
             App.Until(() => !App.On(() => App.Field<bool>(App.Form, "updating")));
-            App.Do(delegate { App.Form.BeginInvoke((Action)delegate { App.Menu("Güncellemeleri kontrol et"); }); });
+            App.Post(delegate { App.Menu("Güncellemeleri kontrol et"); });
             return App.Answer(caption, answer);
         }
 
@@ -95,7 +95,7 @@ namespace Nova.Tests {
             App.Until(() => App.Text("title") == "Bağlı değil");
             App.Click("connectionAction");
             App.Until(() => App.Text("title") == "Bağlı");
-            App.Do(delegate { App.Form.BeginInvoke((Action)delegate { App.Menu("Nova'yı tamamen kaldır"); }); });
+            App.Post(delegate { App.Menu("Nova'yı tamamen kaldır"); });
             App.Answer("Nova", DialogResult.Yes);
             Assert.Equal("Nova kaldırıldı.", App.Answer("Nova", DialogResult.OK).Split('\n').First(t => t.Contains("kaldırıldı")));
             Assert.True(App.Exited(5000));

@@ -76,7 +76,7 @@ namespace Nova.Tests {
             App.Menu("Kayıt klasörünü aç");
             App.Until(() => App.StubLog("explorer.log").Contains(AppPaths.Root), 5000);
 
-            App.Do(delegate { App.Form.BeginInvoke((Action)delegate { App.Menu("Hakkında"); }); });
+            App.Post(delegate { App.Menu("Hakkında"); });
             Assert.Contains("Nova 1.3.0", App.Answer("Hakkında", DialogResult.OK));
             App.Stop();
         }
