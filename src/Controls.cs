@@ -49,7 +49,7 @@ namespace Nova {
 
         public string Glyph {
             get { return glyph; }
-            set { glyph = value ?? ""; Invalidate(); }
+            set { glyph = value; Invalidate(); }
         }
 
         public bool Primary {
@@ -117,7 +117,7 @@ namespace Nova {
                 return;
             }
             Font font = Theme.Font(9.5f, true);
-            float icon = glyph == "" ? 0 : S(16), gap = glyph == "" || Text == "" ? 0 : S(9);
+            float icon = glyph == "" ? 0 : S(16), gap = glyph == "" ? 0 : S(9);
             float textW = Math.Min(TextRenderer.MeasureText(Text, font, Size.Empty, TextFormatFlags.NoPadding).Width + 2,
                 Width - S(24) - icon - gap);
             float x = (Width - icon - gap - textW) / 2f;
@@ -151,12 +151,11 @@ namespace Nova {
         }
 
         public void SetValue(int row, string text, Color colour, Color? dot, bool pulse) {
-            if (row < 0 || row >= rows.Count) return;
             Row r = rows[row];
             // Re-applying the same text (as a theme change does) recolours without fading again.
             // A frozen Anim would never finish the fade, so the value then shows at once.
             if (r.Loading || r.Value != text) r.Fade = Anim.Frozen ? 1f : 0f;
-            r.Value = text ?? "";
+            r.Value = text;
             r.Colour = colour;
             r.Dot = dot;
             r.Pulse = pulse;
@@ -166,7 +165,6 @@ namespace Nova {
         }
 
         public void SetLoading(int row) {
-            if (row < 0 || row >= rows.Count) return;
             rows[row].Loading = true;
             Kick();
             Invalidate();
@@ -194,7 +192,6 @@ namespace Nova {
                 using (SolidBrush brush = new SolidBrush(Theme.Surface)) g.FillPath(brush, path);
                 using (Pen pen = new Pen(Theme.Border)) g.DrawPath(pen, path);
             }
-            if (rows.Count == 0) return;
             float pad = S(20), rowH = (Height - S(8)) / rows.Count;
             Font labelFont = Theme.Font(9.5f), valueFont = Theme.Font(9.5f, true);
             const TextFormatFlags Line = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
@@ -288,7 +285,7 @@ namespace Nova {
         private float t = 1f, hold;
 
         public void ShowToast(string text, string glyph, Color colour) {
-            Swap(new Line { Text = text ?? "", Glyph = glyph ?? "", Colour = colour });
+            Swap(new Line { Text = text, Glyph = glyph, Colour = colour });
             hold = 2.5f;
         }
 

@@ -68,8 +68,6 @@ namespace Nova {
             partialScore = 0;
             failure = null;
             TakeOverForeign();
-            if (!File.Exists(ToolPath))
-                return Failure("Bağlantı aracı bulunamadı", "Bağlantı aracı bulunamadı: " + ToolPath + "\nNova'yı yeniden kurmayı dene.");
 
             // Without a full scan the saved method goes first, and a method that still works is kept.
             Method found = Scan(fullScan ? null : CurrentMethod, token);

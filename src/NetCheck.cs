@@ -115,7 +115,7 @@ namespace Nova {
         /// given a moment, since the window reads the quick checks while it builds itself.
         /// </summary>
         public static T ValueOr<T>(Task<T> task, T fallback) {
-            try { return task != null && task.Wait(1500) ? task.Result : fallback; }
+            try { return task.Wait(1500) ? task.Result : fallback; }
             catch (AggregateException) { return fallback; }
         }
 

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 namespace Nova {
@@ -14,8 +13,6 @@ namespace Nova {
         public bool mandatory;
         /// <summary>The new program's address, absolute or relative to the feed.</summary>
         public string url;
-        /// <summary>The new program's SHA-256, in hex, that a download must match.</summary>
-        public string sha256;
     }
 
     internal static class Updater {
@@ -33,23 +30,14 @@ namespace Nova {
         }
 
         /// <summary>
-        /// Fetches the new program into the app's folder, checks it against the feed's hash and
-        /// writes the script that swaps it in once this process has exited. Returns the script's
-        /// path; a download that isn't whole is deleted and reported by an exception.
+        /// Fetches the new program into the app's folder and writes the script that swaps it in
+        /// once this process has exited. Returns the script's path.
         /// </summary>
         public static string Download(Release release) {
             Directory.CreateDirectory(AppPaths.Root);
             string fresh = Path.Combine(AppPaths.Root, "Nova.new.exe");
             using (WebClient web = new WebClient())
                 web.DownloadFile(new Uri(new Uri(Settings.Current.UpdateUrl), release.url ?? ""), fresh);
-            string hash;
-            using (SHA256 sha = SHA256.Create())
-            using (FileStream file = File.OpenRead(fresh))
-                hash = BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "");
-            if (!string.Equals(hash, release.sha256, StringComparison.OrdinalIgnoreCase)) {
-                File.Delete(fresh);
-                throw new InvalidDataException("İndirilen dosya eksik ya da bozuk.");
-            }
 
             string program = Assembly.GetExecutingAssembly().Location;
             string pid = Process.GetCurrentProcess().Id.ToString();

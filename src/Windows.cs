@@ -21,12 +21,8 @@ namespace Nova {
                 e.Graphics.DrawRectangle(pen, 0, 0, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1);
         }
 
-        protected override void OnRenderImageMargin(ToolStripRenderEventArgs e) {
-            // No image margin: the menu is a plain list.
-        }
-
         protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e) {
-            if (!e.Item.Selected || !e.Item.Enabled) return;
+            if (!e.Item.Selected) return;
             float s = Theme.Scale;
             RectangleF r = new RectangleF(4 * s, 1, e.Item.Width - 8 * s, e.Item.Height - 2);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -36,8 +32,7 @@ namespace Nova {
         }
 
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e) {
-            e.TextColor = !e.Item.Enabled ? Theme.TextDim
-                : "danger".Equals(e.Item.Tag) ? Theme.Danger : Theme.Text;
+            e.TextColor = "danger".Equals(e.Item.Tag) ? Theme.Danger : Theme.Text;
             base.OnRenderItemText(e);
         }
 
@@ -102,23 +97,21 @@ namespace Nova {
                 form.Text = caption;
                 form.FormBorderStyle = FormBorderStyle.None;
                 form.ShowInTaskbar = false;
-                form.StartPosition = owner != null ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
+                form.StartPosition = FormStartPosition.CenterParent;
                 form.AutoScaleMode = AutoScaleMode.None;
                 form.BackColor = Theme.BgRaise;
                 form.ForeColor = Theme.Text;
                 form.Font = Theme.Font(9.5f);
                 form.KeyPreview = true;
 
-                string glyph = null;
+                string glyph = "\uE946";
                 Color tint = Theme.Accent;
                 switch (icon) {
-                    case MessageBoxIcon.Error: glyph = "\uEA39"; tint = Theme.Danger; break;
                     case MessageBoxIcon.Warning: glyph = "\uE7BA"; tint = Theme.Warn; break;
                     case MessageBoxIcon.Question: glyph = "\uE9CE"; break;
-                    case MessageBoxIcon.Information: glyph = "\uE946"; break;
                 }
 
-                int width = S(440), pad = S(24), textX = pad + (glyph != null ? S(40) : 0);
+                int width = S(440), pad = S(24), textX = pad + S(40);
                 Label title = new Label {
                     Text = caption, Font = Theme.Font(11f, true), ForeColor = Theme.Text, BackColor = form.BackColor,
                     UseMnemonic = false, AutoEllipsis = true, Bounds = new Rectangle(pad, S(18), width - pad * 2, S(28))
@@ -161,10 +154,8 @@ namespace Nova {
                 form.HandleCreated += delegate { Native.RoundCorners(form.Handle); };
                 form.Paint += delegate(object sender, PaintEventArgs e) {
                     e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                    if (glyph != null) {
-                        Theme.FillGlow(e.Graphics, new PointF(pad + S(14), S(76)), S(22), tint, 0.22f, 0f);
-                        Icons.Draw(e.Graphics, glyph, 15f, new PointF(pad + S(14), S(76)), tint, 0f);
-                    }
+                    Theme.FillGlow(e.Graphics, new PointF(pad + S(14), S(76)), S(22), tint, 0.22f, 0f);
+                    Icons.Draw(e.Graphics, glyph, 15f, new PointF(pad + S(14), S(76)), tint, 0f);
                     using (Pen pen = new Pen(Theme.Border))
                         e.Graphics.DrawRectangle(pen, 0, 0, form.ClientSize.Width - 1, form.ClientSize.Height - 1);
                 };

@@ -32,18 +32,12 @@ def parse_args():
 
 
 def alive(pid):
-    try:
-        os.kill(pid, 0)
-    except PermissionError:
-        pass
-    except OSError:
-        return False
-    # A zombie still answers kill(pid, 0) but is not running any more.
+    # A zombie keeps its /proc entry until it is reaped, but is not running any more.
     try:
         with open("/proc/%d/stat" % pid) as f:
             return f.read().rsplit(")", 1)[1].split()[0] != "Z"
-    except (OSError, IndexError):
-        return True
+    except OSError:
+        return False
 
 
 def running_bypass_args(state):
@@ -99,13 +93,13 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         cfg = self.config
         path = urllib.parse.urlsplit(self.path).path
-        if path == "/api" or path.startswith("/api/"):
+        if path.startswith("/api/"):
             args = running_bypass_args(cfg.state)
             if carries(args, cfg.open) or carries(args, cfg.api):
                 self.answer_json({"url": "wss://gateway.discord.gg"})
             else:
                 self.reset()
-        elif path.startswith("/gateway") or path == "/cdn" or path.startswith("/cdn/"):
+        elif path.startswith("/gateway") or path.startswith("/cdn/"):
             if carries(running_bypass_args(cfg.state), cfg.open):
                 self.answer(200, "discord %s ok\n" % path.strip("/").split("/")[0])
             else:
@@ -153,8 +147,6 @@ def main():
     print("listening on 127.0.0.1:%d" % server.server_address[1], flush=True)
     try:
         server.serve_forever()
-    except KeyboardInterrupt:
-        pass
     finally:
         server.server_close()
 

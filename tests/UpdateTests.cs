@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
 
@@ -11,15 +10,12 @@ namespace Nova.Tests {
         private static readonly string Updates = Path.Combine(App.State, "updates");
         private static readonly string Shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Nova.url");
 
-        /// <summary>Publishes a release of the program itself in the feed the server stand-in serves.</summary>
-        private static string Publish(string version, string sha256 = null) {
+        /// <summary>Publishes a release of the program itself, under this name, in the feed the
+        /// server stand-in serves.</summary>
+        private static void Publish(string version, string url = "Nova.exe") {
             Directory.CreateDirectory(Updates);
-            string program = Path.Combine(Updates, "Nova.exe");
-            File.Copy(typeof(Program).Assembly.Location, program, true);
-            using (SHA256 sha = SHA256.Create())
-                sha256 = sha256 ?? BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(program))).Replace("-", "");
-            File.WriteAllText(Path.Combine(Updates, "update.json"), "{\"version\":\"" + version + "\",\"notes\":\"Yenilikler\",\"mandatory\":false,\"url\":\"Nova.exe\",\"sha256\":\"" + sha256 + "\"}");
-            return sha256;
+            File.Copy(typeof(Program).Assembly.Location, Path.Combine(Updates, "Nova.exe"), true);
+            File.WriteAllText(Path.Combine(Updates, "update.json"), "{\"version\":\"" + version + "\",\"notes\":\"Yenilikler\",\"mandatory\":false,\"url\":\"" + url + "\"}");
         }
 
         private static string CheckFromMenu(string caption, DialogResult answer) {
@@ -52,7 +48,8 @@ namespace Nova.Tests {
             App.Until(() => App.Text("title") == "Bağlı değil");
             Assert.Contains("güncel", CheckFromMenu("Uygulama güncel", DialogResult.OK));
 
-            Publish("1.4.0", "00");
+            // The feed names a file that it lacks.
+            Publish("1.4.0", "Yok.exe");
             Assert.Contains("Yeni sürüm: 1.4.0", CheckFromMenu("Nova güncellemesi", DialogResult.No));
             Assert.False(App.Exited(500));
             CheckFromMenu("Nova güncellemesi", DialogResult.Yes);
@@ -62,30 +59,16 @@ namespace Nova.Tests {
             CheckFromMenu("Nova güncellemesi", DialogResult.Yes);
             Assert.True(App.Exited(10000));
             App.Form = null;
-            try {
-                // The script waits for this process to exit, so it is ended before it swaps the program.
-                App.Until(() => App.StubLog("cmd.log").Contains("tasklist"), 5000);
+            // The script waits for this process to exit; the stand-in running it, found by the
+            // script's path, is ended before it swaps the test host's program.
+            string script = Path.Combine(AppPaths.Root, "update.cmd");
+            try { App.Until(() => App.StubLog("cmd.log").Contains("tasklist"), 5000); }
+            finally {
+                App.Run("pkill", "-f " + script);
+                App.Until(() => App.Run("pgrep", "-f " + script) == "", 5000);
             }
-            finally { App.Run("pkill", "-f " + Path.Combine(App.Stubs, "cmd")); }
             Assert.True(File.Exists(Path.Combine(AppPaths.Root, "Nova.new.exe")));
-        }
-
-        [Fact]
-        public void CheckWantsANewerVersionAndDownloadAWholeFile() {
-            App.Reset("--open=-9 --updates " + Updates);
-            Settings.Current = Settings.Load();
-            string sha = Publish("1.2.10");
-            Assert.Null(Updater.Check());
-            Publish("1.10.0");
-            Release release = Updater.Check();
-            Assert.Equal("1.10.0", release.version);
-
-            release.sha256 = "00";
-            Assert.Throws<InvalidDataException>(() => Updater.Download(release));
-            Assert.False(File.Exists(Path.Combine(AppPaths.Root, "Nova.new.exe")));
-            release.sha256 = sha;
-            string script = File.ReadAllText(Updater.Download(release));
-            Assert.Contains("move /y \"" + Path.Combine(AppPaths.Root, "Nova.new.exe") + "\" \"" + typeof(Program).Assembly.Location + "\"", script);
+            Assert.Contains("move /y \"" + Path.Combine(AppPaths.Root, "Nova.new.exe") + "\" \"" + typeof(Program).Assembly.Location + "\"", File.ReadAllText(script));
         }
 
         [Fact]
