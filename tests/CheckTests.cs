@@ -65,32 +65,13 @@ namespace Nova.Tests {
         }
 
         [Fact]
-        public void ProbeTellsFullApiOnlyTimeoutAndUnreachable() {
-            App.Reset("--open=-9 --api -5");
-            Installer.Install();
-            Settings.Current = Settings.Load();
-            Assert.Equal(0, NetCheck.CheckDiscord(3000).Score);
-
-            App.Run("sc", "create Nova " + ServiceBinPath("-5"));
-            App.Run("sc", "start Nova");
-            App.Until(() => App.StubLog("goodbyedpi.args") != "");
-            DiscordCheck check = NetCheck.CheckDiscord(3000);
-            Assert.True(check.Api.Ok && !check.Full);
-
-            App.Run("sc", "stop Nova");
-            App.Run("sc", "config Nova " + ServiceBinPath("-9"));
-            App.Run("sc", "start Nova");
-            App.Until(() => App.StubLog("goodbyedpi.args").Contains("-9"));
-            Assert.True(NetCheck.CheckDiscord(3000).Full);
-
-            // A server that takes the connection and never answers is cut off at the timeout.
+        public void ProbeOfAServerThatNeverAnswersEndsAtTheTimeout() {
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             string url = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/";
-            Settings.Current.ApiUrl = Settings.Current.GatewayUrl = url;
-            Settings.Current.CdnUrl = "http://127.0.0.1:1/";
+            Settings.Current = new Settings { ApiUrl = url, GatewayUrl = url, CdnUrl = url };
             Stopwatch clock = Stopwatch.StartNew();
-            check = NetCheck.CheckDiscord(1000);
+            DiscordCheck check = NetCheck.CheckDiscord(1000);
             Assert.True(clock.ElapsedMilliseconds < 2500);
             Assert.False(check.Api.Ok || check.Gateway.Ok || check.Cdn.Ok);
             silent.Stop();

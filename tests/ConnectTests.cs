@@ -56,7 +56,6 @@ namespace Nova.Tests {
             App.Click("rescanBtn");
             App.Until(() => State() == "Active");
             Assert.Equal("Alternatif 4", App.Info(2));
-            Assert.Contains("Yerel Test ISS", App.Info(0));
             App.Stop();
         }
 

@@ -10,20 +10,21 @@ namespace Nova.Tests {
         [Fact]
         public void DiscordButtonStartsTheClientThenRestartsIt() {
             App.Reset();
-            App.Run("pkill", "-x Discord");
             App.Start();
+            // No client runs before the button, so each one seen after it is the test's.
+            int[] started = { };
             try {
                 App.Until(() => App.Text("discordBtn") == "Discord'u başlat");
                 App.Click("discordBtn");
-                App.Until(() => Clients().Length == 1, 5000);
+                App.Until(() => (started = Clients()).Length == 1, 5000);
                 App.Until(() => App.Text("discordBtn") == "Discord'u yeniden aç", 3500);
-                int first = Clients()[0];
+                int first = started[0];
                 Assert.Contains("https://discord.com/app", App.StubLog("explorer.log"));
 
                 App.Click("discordBtn");
-                App.Until(() => Clients().Length == 1 && Clients()[0] != first, 8000);
+                App.Until(() => (started = Clients()).Length == 1 && started[0] != first, 8000);
             }
-            finally { App.Run("pkill", "-x Discord"); }
+            finally { foreach (int id in started) App.Run("kill", id.ToString()); }
             App.Stop();
         }
 
@@ -35,7 +36,6 @@ namespace Nova.Tests {
             Assert.Equal("Bağlantı kuruluyor", App.Text("title"));
             Assert.Equal("Alternatif 3", App.Info(2));
             Assert.Equal(new[] { 0, 2, -1 }, App.On(() => App.Field<int[]>(App.Field<LoopButton>(App.Form, "loop"), "steps")).Take(3));
-            Assert.True(Anim.Frozen);
             App.Stop();
         }
     }

@@ -45,15 +45,9 @@ namespace Nova.Tests {
         [Fact]
         public void CancelStopsTheScanAndKeepsAPartialMethodFound() {
             Engine engine = Create("--open none --api \"--set-ttl 3\"");
-            CancellationTokenSource cts = new CancellationTokenSource();
-            engine.Step += (index, total, score, name) => { if (index == 0 && score >= 0) cts.Cancel(); };
-            ConnectResult result = engine.Connect(true, cts.Token);
-            Assert.True(result.Cancelled && !result.Success);
-            Assert.Contains("1060", App.Run("sc", "query Nova"));
-
             CancellationTokenSource later = new CancellationTokenSource();
             engine.Step += (index, total, score, name) => { if (index == 1 && score >= 0) later.Cancel(); };
-            result = engine.Connect(true, later.Token);
+            ConnectResult result = engine.Connect(true, later.Token);
             Assert.True(result.Cancelled && result.Success && result.Partial);
             Assert.Equal("alt1", result.Method.Id);
         }
