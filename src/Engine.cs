@@ -81,9 +81,11 @@ namespace Nova {
 
             bool cancelled = token.IsCancellationRequested;
             if (found == null && partial != null) {
-                // The scan has moved past the best partial method, so it is started again.
+                // The scan has moved past the best partial method, so it is started again and, even
+                // after a stop, gets a trial's time to take hold before the window probes Discord.
                 found = partial;
                 StartService(found);
+                Thread.Sleep(SettleMs);
             }
             if (found == null) {
                 RemoveService(ServiceName);

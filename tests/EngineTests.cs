@@ -34,12 +34,18 @@ namespace Nova.Tests {
             Assert.False(result.Partial);
 
             engine = Create("--open none --api \"--set-ttl 3\"");
+            // A tool that takes a second to load, as the real one does with its driver.
+            string tool = Path.Combine(AppPaths.Bin, "goodbyedpi.exe");
+            File.Move(tool, tool + ".now");
+            File.WriteAllText(tool, "#!/bin/bash\nsleep 1\nexec \"$0.now\" \"$@\"\n");
+            App.Run("chmod", "+x " + tool);
             result = engine.Connect(true, CancellationToken.None);
             Assert.True(result.Success && result.Partial);
             Assert.Equal("alt1", result.Method.Id);
             Assert.Equal("alt1", Settings.Load().MethodId);
-            // The partial method runs again once the scan has moved past it.
-            App.Until(() => App.StubLog("goodbyedpi.args").Contains("--set-ttl 3"), 5000);
+            // The partial method runs again once the scan has moved past it, and has taken hold
+            // when the window checks Discord.
+            Assert.True(NetCheck.CheckDiscord(6000).Api.Ok);
         }
 
         [Fact]
