@@ -5,8 +5,8 @@ using System.Web.Script.Serialization;
 namespace Nova {
     /// <summary>
     /// The user's choices and what the app remembers between starts, kept as JSON in AppPaths.Root.
-    /// The server addresses default to the real public ones; a settings file may point them
-    /// elsewhere.
+    /// The Discord and ISP lookup addresses default to the real public ones; the update feed has no
+    /// known address, so it stays empty until a settings file sets one.
     /// </summary>
     internal class Settings {
         /// <summary>The settings loaded at start; the static checks and the updater read their
@@ -25,7 +25,7 @@ namespace Nova {
         public string GatewayUrl = "https://gateway.discord.gg/";
         public string CdnUrl = "https://cdn.discordapp.com/";
         public string IspUrl = "http://ip-api.com/json/?fields=isp";
-        public string UpdateUrl = "https://novascripts.net/nova/update.json";
+        public string UpdateUrl = "";
 
         public static string FilePath { get { return Path.Combine(AppPaths.Root, "settings.json"); } }
 
