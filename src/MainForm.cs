@@ -679,8 +679,9 @@ namespace Nova
             // Without precomputed startup info the checks are started here, so the ISP, service
             // and Discord lookups run in parallel rather than one after another.
             var info = startup ?? StartupInfo.Begin(engine);
-            // The service check can be slow, so startup never waits on it.
-            if (startup == null || !info.Service.IsCompleted) ApplyServiceState(await Safe(info.Service, ServiceState.None));
+            // The service check can be slow, so startup never waits on it. It is applied here
+            // unless the constructor already did, which leaves the state Checking no longer.
+            if (state == UiState.Checking) ApplyServiceState(await Safe(info.Service, ServiceState.None));
             // The loading spinner is shown only when the ISP is still unknown; a cached name stays
             // on screen while the lookup refreshes it.
             if (!info.Isp.IsCompleted && engine.CurrentIsp == null) InfoLoading(RowIsp);
