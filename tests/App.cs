@@ -100,8 +100,9 @@ namespace Nova.Tests {
 
         public static void Do(Action a) { On(() => { a(); return true; }); }
 
-        /// <summary>Runs a on the UI thread without waiting, for actions that open a modal dialog.</summary>
-        public static void Post(Action a) { Form.BeginInvoke(a); }
+        /// <summary>Runs a, which calls the UI thread itself, on a worker thread without waiting,
+        /// for actions that open a modal dialog.</summary>
+        public static void Post(Action a) { System.Threading.Tasks.Task.Run(a); }
 
         public static void Until(Func<bool> condition, int ms = 40000) {
             Stopwatch clock = Stopwatch.StartNew();
@@ -117,6 +118,8 @@ namespace Nova.Tests {
             Until(() => (dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f != Form && f.Text == caption && f.Visible)) != null);
             string text = On(() => string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text)));
             Do(delegate { dialog.DialogResult = answer; });
+            // Closed, so that the next step runs outside its modal loop and no later call finds it.
+            Until(() => dialog.IsDisposed, 5000);
             return text;
         }
 
