@@ -357,6 +357,8 @@ namespace Nova
             connectionAction.Bounds = new Rectangle(M + S(28), y + S(370), colW - S(56), S(46));
 
             title.Bounds = new Rectangle(M + S(18), y + S(248), colW - S(36), S(40));
+            // A state set before the first layout fitted its title to a zero width, so the fit is taken again.
+            title.Font = Theme.Font(TextRenderer.MeasureText(title.Text, Theme.Font(19f, true)).Width > title.Width ? 15f : 19f, true);
             detail.Bounds = new Rectangle(M + S(22), y + S(300), colW - S(44), S(60));
 
             infoLabel.Bounds = new Rectangle(rightX, y + S(8), rightW, S(24));

@@ -18,6 +18,14 @@ namespace Nova.Tests {
             App.Reset();
             App.Start();
             App.Until(() => App.Text("title") == "Bağlı değil");
+            // A service check that finished before the window was built is shown at the title's full size.
+            Assert.True(App.On(delegate {
+                Engine engine = App.Field<Engine>(App.Form, "engine");
+                StartupInfo info = StartupInfo.Begin(engine);
+                info.Service.Wait();
+                using (MainForm early = new MainForm(engine, false, info))
+                    return App.Field<TextLine>(early, "title").Font == Theme.Font(19f, true);
+            }));
             App.Stop();
 
             App.Run("sc", "create Nova " + ServiceBinPath("-9"));
