@@ -419,9 +419,9 @@ namespace Nova {
                     Theme.FillGlow(g, needle, 8f, tint, 0.28f, 0.04f);
                     using (SolidBrush nodeBrush = new SolidBrush(tint))
                         g.FillEllipse(nodeBrush, needle.X - 2.2f, needle.Y - 2.2f, 4.4f, 4.4f);
-                    PointF modulus = Polar(47f, -angle * 0.67f + 120f);
-                    using (SolidBrush modulusBrush = new SolidBrush(Theme.Alpha(tint, 0.8f)))
-                        g.FillEllipse(modulusBrush, modulus.X - 1.4f, modulus.Y - 1.4f, 2.8f, 2.8f);
+                    PointF marker = Polar(47f, -angle * 0.67f + 120f);
+                    using (SolidBrush markerBrush = new SolidBrush(Theme.Alpha(tint, 0.8f)))
+                        g.FillEllipse(markerBrush, marker.X - 1.4f, marker.Y - 1.4f, 2.8f, 2.8f);
                 } else {
                     using (Pen signal = new Pen(Theme.Alpha(tint, 0.28f), 1.2f) {
                         StartCap = System.Drawing.Drawing2D.LineCap.Round,
