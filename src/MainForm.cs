@@ -83,8 +83,8 @@ namespace Nova
             // Scale comes from the system DPI and the working area of the screen under the cursor,
             // where the window will open centred.
             Rectangle area = Screen.FromPoint(Cursor.Position).WorkingArea;
-            using (Graphics gTmp = Graphics.FromHwnd(IntPtr.Zero))
-                Theme.ConfigureScale(gTmp.DpiX / 96f, area.Width, area.Height);
+            using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero))
+                Theme.ConfigureScale(screen.DpiX / 96f, area.Width, area.Height);
 
             Text = "Nova";
             FormBorderStyle = FormBorderStyle.None;
@@ -817,16 +817,16 @@ namespace Nova
             Notice.Show(this, "Nova kaldırıldı.", "Nova", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }
-        void OnEngineProgress(string t, string d, double p)
+        void OnEngineProgress(string titleText, string detailText, double fraction)
         {
             if (IsDisposed) return;
             // Engine events come from a worker thread, so the update is marshalled to the UI
             // thread; late events that arrive after the scan ended are ignored.
             BeginInvoke((MethodInvoker)delegate {
                 if (state != UiState.Busy) return;
-                title.Text = t;
+                title.Text = titleText;
                 // Once a stop has been requested, the detail line keeps the stopping notice.
-                if (cts == null || !cts.IsCancellationRequested) detail.Text = d;
+                if (cts == null || !cts.IsCancellationRequested) detail.Text = detailText;
             });
         }
 
