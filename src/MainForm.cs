@@ -653,7 +653,6 @@ namespace Nova
             rescanBtn.Spinning = (newState == UiState.Busy);
             rescanBtn.Text = (newState == UiState.Busy) ? "Taranıyor…" : "Yeniden tara";
 
-            // The method row shows the active method, or a dash whenever the user can act.
             var m = engine.CurrentMethod;
             // The method row shows the active method, or a dash whenever the user can act; during
             // a scan the step handler fills it instead.
@@ -885,7 +884,7 @@ namespace Nova
         void UpdateDiscordButton()
         {
             // The 3 s timer would otherwise change the text while a restart is in progress.
-            if (discordBtn.Spinning) return;   // don't fight the in-flight restart indicator
+            if (discordBtn.Spinning) return;
             bool running = DiscordApp.IsRunning();
             string want = running ? "Discord'u yeniden aç" : "Discord'u başlat";
             // The button is repainted only when its text actually changes.
@@ -943,7 +942,6 @@ namespace Nova
                     InfoLoading(RowDiscord);
                     break;
                 case "active":
-                    // This keeps the method row non-empty.
                     engine.Settings.MethodId = "alt4";   // keeps the method row non-empty
                     SetState(UiState.Active, "Bağlı", "Discord erişimi kullanılabilir.");
                     SetInfo(RowDiscord, "Açık", InfoKind.Good);
