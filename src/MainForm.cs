@@ -67,7 +67,7 @@ namespace Nova
 
         UiState state;
         float fade = 1f;
-        System.Threading.CancellationTokenSource cts;
+        CancellationTokenSource cts;
         int accessCheckId;
         int stepsTotal;
         bool updating, installingUpdate;
@@ -98,7 +98,7 @@ namespace Nova
             // The window starts fully transparent and fades in from OnShown; preview mode shows it
             // at once.
             if (!PreviewMode) { Opacity = 0; fade = 0f; }
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (System.Exception) { }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
 
             BuildUi();
 
@@ -188,7 +188,7 @@ namespace Nova
             engine.Settings.Theme = next == AppTheme.Light ? "light" : "dark";
             // Failing to save the setting only loses the choice on the next start; the switch goes
             // ahead.
-            try { engine.Settings.Save(); } catch (System.Exception) { }
+            try { engine.Settings.Save(); } catch (Exception) { }
 
             themeBtn.Glyph = next == AppTheme.Light ? "\uE708" : "\uE706"; // dark mode → offer light
             BackColor = Theme.Bg;
@@ -559,7 +559,7 @@ namespace Nova
                 closeConfirmed = true;
                 Close();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Info("Güncelleme kontrolü: " + ex.Message);
                 if (manual && !IsDisposed) Notice.Show(this, "Güncelleme yapılamadı:\n" + ex.Message, "Nova", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -672,7 +672,7 @@ namespace Nova
         /// </summary>
         static async Task<T> Safe<T>(Task<T> task, T fallback)
         {
-            try { return await task; } catch (System.Exception) { return fallback; }
+            try { return await task; } catch (Exception) { return fallback; }
         }
 
         async void FinishStartup()
@@ -740,7 +740,7 @@ namespace Nova
                 detail.Text = "Bağlı ama Discord'a ulaşılamıyor. \"Yeniden tara\"yı dene.";
         }
 
-        void OnLoopPressed(object sender, System.EventArgs e)
+        void OnLoopPressed(object sender, EventArgs e)
         {
             // Ignored while an update installs. A running scan is cancelled only once; the state
             // stays Busy until Connect returns.
@@ -760,7 +760,7 @@ namespace Nova
         async void RunConnect(bool fullScan)
         {
             if (installingUpdate) return;
-            cts = new System.Threading.CancellationTokenSource();
+            cts = new CancellationTokenSource();
             var token = cts.Token;
             // Bumping the id here makes any access check still in flight discard its result,
             // because the scan is about to change Discord reachability.
@@ -910,7 +910,7 @@ namespace Nova
                 Directory.CreateDirectory(AppPaths.Root);
                 Process.Start("explorer.exe", "\"" + AppPaths.Root + "\"");
             }
-            catch (System.Exception) { }
+            catch (Exception) { }
         }
 
         void ShowAbout()
