@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Windows.Forms;
-
 namespace Nova {
     /// <summary>
     /// Connection outcome; Success, Partial and Cancelled are separate flags with a title and

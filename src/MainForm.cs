@@ -7,7 +7,6 @@ using System.Drawing.Imaging;
 using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Nova

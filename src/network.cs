@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Threading;
-using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace Nova {
