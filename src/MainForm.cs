@@ -678,17 +678,17 @@ namespace Nova
         {
             // Without precomputed startup info the checks are started here, so the ISP, service
             // and Discord lookups run in parallel rather than one after another.
-            var info = startup ?? StartupInfo.Begin(engine);
+            var checks = startup ?? StartupInfo.Begin(engine);
             // The service check can be slow, so startup never waits on it. It is applied here
             // unless the constructor already did, which leaves the state Checking no longer.
-            if (state == UiState.Checking) ApplyServiceState(await Safe(info.Service, ServiceState.None));
+            if (state == UiState.Checking) ApplyServiceState(await Safe(checks.Service, ServiceState.None));
             // The loading spinner is shown only when the ISP is still unknown; a cached name stays
             // on screen while the lookup refreshes it.
-            if (!info.Isp.IsCompleted && engine.CurrentIsp == null) InfoLoading(RowIsp);
+            if (!checks.Isp.IsCompleted && engine.CurrentIsp == null) InfoLoading(RowIsp);
             // The access check is started before awaiting the ISP so both run at once; it is
             // awaited last so its failures stay inside Safe.
-            Task accessCheck = ApplyAccessCheck(info.Discord);
-            string isp = await Safe(info.Isp, null);
+            Task accessCheck = ApplyAccessCheck(checks.Discord);
+            string isp = await Safe(checks.Isp, null);
             if (isp != null) { engine.CurrentIsp = isp; SetInfo(RowIsp, isp, InfoKind.Normal); }
             else if (engine.CurrentIsp == null) SetInfo(RowIsp, "Bilinmiyor", InfoKind.Muted);
             await accessCheck;
